@@ -12,8 +12,8 @@ namespace SMSScheduler
         public static void Start()
         {
             SMSUtilities.WriteToFile("SMS service JobScheduler  Start");
-            IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler();
-            scheduler.Start();
+            IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler().GetAwaiter().GetResult();
+            scheduler.Start().GetAwaiter().GetResult();
 
             IJobDetail job = JobBuilder.Create<SMSJob>().Build();
 
@@ -22,7 +22,7 @@ namespace SMSScheduler
                 .StartNow()
                 .WithSimpleSchedule(x => x.WithIntervalInSeconds(10).RepeatForever()).Build();
 
-            scheduler.ScheduleJob(job, trigger);
+            scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
         }
     }
 }

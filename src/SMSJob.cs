@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 
 namespace SMSScheduler
 {
@@ -37,7 +38,7 @@ namespace SMSScheduler
         /// Each row is handled in its own try block, so one failing alert is logged and marked with
         /// status 2 while the remaining rows are still processed.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             SMSUtilities.WriteToFile("SMS Sending Start  ------->");
             BusinessLogicLayer.EventTransactionBL ob = new BusinessLogicLayer.EventTransactionBL();
@@ -134,6 +135,7 @@ namespace SMSScheduler
                 SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + (0).ToString() + "ClientMessage------->" + ex.Message.ToString());
                 SMSUtilities.WriteToFile("Issue in SMS Job -------> " + ex.Message.ToString());
             }
+            return Task.CompletedTask;
         }
     }
 }
