@@ -51,8 +51,7 @@ namespace SMSScheduler
                     try
                     {
                         // A non-zero TrayId means the row is tracked in the alert tray. A zero
-                        // TrayId sends immediately, and here "SUBMIT_ACCEPTED" does not count as
-                        // success.
+                        // TrayId sends immediately.
                         if (Convert.ToInt32(dr["TrayId"]) != 0)
                         {
                             if (dr["Schedule_Date"] != DBNull.Value)
@@ -110,7 +109,7 @@ namespace SMSScheduler
                         else
                         {
                             string msg = SMSUtilities.InvokeSMSAlert(dr["URL"].ToString().Trim(), dr["User_Name"].ToString().Trim(), dr["Password"].ToString().Trim(), dr["Alert_To"].ToString().Trim(), dr["Message"].ToString().Trim(), dr["Remark"].ToString().Trim(), dr["Parameters"].ToString().Trim(), Convert.ToInt32(dr["TrayId"]), dr["GUID"].ToString(), dr["SMSTemplate_Id"].ToString());
-                            if (msg.Contains("MessageSent") || msg.Contains("success"))
+                            if (msg.Contains("MessageSent") || msg.Contains("success") || msg.Contains("SUBMIT_ACCEPTED"))
                             {
                                 ob.UpdateTransaction(Convert.ToInt32(dr["Transaction_Id"]), 1, "Sms Send Successfully");
                             }
