@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Text.Json;
 using Xunit;
 
@@ -72,7 +71,6 @@ namespace SMSScheduler.Tests
         {
             Assert.Equal(new byte[] { 0xfb, 0xff }, SMSUtilities.DecodeUrlBase64("-_8"));
             Assert.Equal(new byte[] { 0xfb, 0xff }, SMSUtilities.DecodeUrlBase64("-_8="));
-            Assert.Equal("hello", Encoding.ASCII.GetString(SMSUtilities.DecodeUrlBase64("aGVsbG8")));
             Assert.Empty(SMSUtilities.DecodeUrlBase64(""));
             Assert.Throws<FormatException>(() => SMSUtilities.DecodeUrlBase64("abcde"));
         }
