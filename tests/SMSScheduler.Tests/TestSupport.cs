@@ -64,6 +64,7 @@ namespace SMSScheduler.Tests
     /// </summary>
     public sealed class Gateway : IDisposable
     {
+        /// <summary>Each request as its raw query, body and content type.</summary>
         public readonly List<string[]> Requests = new List<string[]>();
         public readonly string Url;
         public string Reply = "MessageSent 1";
@@ -78,7 +79,6 @@ namespace SMSScheduler.Tests
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        /// <summary>Each request as its raw query, body and content type.</summary>
         private void Serve()
         {
             try
