@@ -89,9 +89,7 @@ namespace SMSScheduler
                                 {
                                     SMSUtilities.WriteToFile("SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(dr["Transaction_Id"]).ToString() + "Creation_Date------->" + crate_Date.ToString());
                                     ob.UpdateTransaction(Convert.ToInt32(dr["Transaction_Id"]), -99, "2 days before Old Data status changed");
-                                    // This break leaves the whole loop, so rows after the first
-                                    // expired one wait until the next poll.
-                                    break;
+                                    continue;
                                 }
                                 ob.UpdateAlertTray(Convert.ToInt32(dr["TrayId"]), 1, 1, "SMS Sending Start Successfully");
                                 string msg = SMSUtilities.InvokeSMSAlert(dr["URL"].ToString().Trim(), dr["User_Name"].ToString().Trim(), dr["Password"].ToString().Trim(), dr["Alert_To"].ToString().Trim(), dr["Message"].ToString().Trim(), dr["Remark"].ToString().Trim(), dr["Parameters"].ToString().Trim(), Convert.ToInt32(dr["TrayId"]), dr["GUID"].ToString(), dr["SMSTemplate_Id"].ToString());

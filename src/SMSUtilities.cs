@@ -71,9 +71,9 @@ namespace SMSScheduler
                 else
                 {
                     string Msg = Uri.EscapeDataString(Message);
-                    // Only the message text is percent-escaped. The number, GUID and template id
-                    // are substituted as they are.
-                    Parameters = Parameters.Replace("#to", ToNo.Trim()).Replace("#message", Msg).Replace("#GUID", GUID).Replace("#templateid", templateid);
+                    // The message text and the number are percent-escaped, so a leading "+" is not
+                    // read as a space. The GUID and template id are substituted as they are.
+                    Parameters = Parameters.Replace("#to", Uri.EscapeDataString(ToNo.Trim())).Replace("#message", Msg).Replace("#GUID", GUID).Replace("#templateid", templateid);
                     webURL = SMSGatewayURL + "?" + Parameters;
                     // Only the base URL is logged, because the full query may carry credentials or
                     // message text.

@@ -85,8 +85,6 @@ namespace SMSScheduler.Tests
             int fresh = Db.Transaction(getGateway, Db.Tray(null), "919876543211");
             Poll();
             Assert.Equal("-99 2 days before Old Data status changed", Db.Status(old));
-            Assert.Equal("0 ", Db.Status(fresh));
-            Poll();
             Assert.Equal("1 Sms Send Successfully", Db.Status(fresh));
             Assert.Single(gateway.Requests);
         }

@@ -8,14 +8,14 @@ namespace SMSScheduler.Tests
     public class SMSUtilitiesTests
     {
         [Fact]
-        public void GetFillsPlaceholdersAndEscapesOnlyTheMessage()
+        public void GetFillsPlaceholdersAndEscapesTheNumberAndMessage()
         {
             using (Gateway gateway = new Gateway())
             {
                 string reply = SMSUtilities.InvokeSMSAlert(gateway.Url, "user", "secret", " +919876543210 ", "Hi & bye/ok", "get",
                     "to=#to&text=#message&id=#GUID&tpl=#templateid", 0, "a-b_c", "T1");
                 Assert.Equal("MessageSent 1", reply);
-                Assert.Equal("to=+919876543210&text=Hi%20%26%20bye%2Fok&id=a-b_c&tpl=T1", gateway.Requests[0][0]);
+                Assert.Equal("to=%2B919876543210&text=Hi%20%26%20bye%2Fok&id=a-b_c&tpl=T1", gateway.Requests[0][0]);
             }
         }
 
