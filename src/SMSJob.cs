@@ -80,14 +80,14 @@ namespace SMSScheduler
                             }
                             else
                             {
-                                DateTime crate_Date = Convert.ToDateTime(dr["Creation_Date"]);
-                                SMSUtilities.WriteToFile("SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(dr["Transaction_Id"]).ToString() + "Creation_Date------->" + crate_Date.ToString());
+                                DateTime creation_Date = Convert.ToDateTime(dr["Creation_Date"]);
+                                SMSUtilities.WriteToFile("SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(dr["Transaction_Id"]).ToString() + "Creation_Date------->" + creation_Date.ToString());
                                 // Unscheduled alerts older than two days are marked -99 and never
                                 // sent. For example, an alert created Monday 09:00 expires once
                                 // the poll runs at or after Wednesday 09:00.
-                                if (crate_Date <= DateTime.Now.AddDays(-2))
+                                if (creation_Date <= DateTime.Now.AddDays(-2))
                                 {
-                                    SMSUtilities.WriteToFile("SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(dr["Transaction_Id"]).ToString() + "Creation_Date------->" + crate_Date.ToString());
+                                    SMSUtilities.WriteToFile("SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(dr["Transaction_Id"]).ToString() + "Creation_Date------->" + creation_Date.ToString());
                                     ob.UpdateTransaction(Convert.ToInt32(dr["Transaction_Id"]), -99, "2 days before Old Data status changed");
                                     continue;
                                 }
