@@ -120,8 +120,8 @@ namespace SMSScheduler
                     }
                     catch (Exception ex)
                     {
-                        SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(dr["Transaction_Id"]).ToString() + "ClientMessage------->" + ex.Message.ToString());
-                        ob.UpdateTransaction(Convert.ToInt32(dr["Transaction_Id"]), 2, ex.Message.ToString());
+                        SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(dr["Transaction_Id"]).ToString() + "ClientMessage------->" + ex.Message);
+                        ob.UpdateTransaction(Convert.ToInt32(dr["Transaction_Id"]), 2, ex.Message);
                     }
                 }
             }
@@ -129,8 +129,8 @@ namespace SMSScheduler
             {
                 // Reached when fetching pending rows fails, so there is no transaction id and 0 is
                 // logged in its place.
-                SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + (0).ToString() + "ClientMessage------->" + ex.Message.ToString());
-                SMSUtilities.WriteToFile("Issue in SMS Job -------> " + ex.Message.ToString());
+                SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->0ClientMessage------->" + ex.Message);
+                SMSUtilities.WriteToFile("Issue in SMS Job -------> " + ex.Message);
             }
             return Task.CompletedTask;
         }
